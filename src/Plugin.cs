@@ -18,6 +18,7 @@ namespace LastThreeHits
         internal const string Red = "<color=#FF4040>", ReportTag = "dalnorel.deathlog.report.v1";
         internal static Plugin Instance;
         private Harmony hooks;
+        private DeathSound sound;
         private readonly List<PendingReport> pending = new List<PendingReport>(4);
         private bool hostReportsSeen;
 
@@ -29,6 +30,7 @@ namespace LastThreeHits
             GlobalEventManager.onServerDamageDealt += OnDamage; GlobalEventManager.onCharacterDeathServer += OnDeath;
             GlobalEventManager.onClientDamageNotified += OnClientDamage; CharacterBody.onBodyStartGlobal += OnBodyStart;
             Run.onRunDestroyGlobal += OnRunEnd; Chat.onChatChanged += OnChatChanged;
+            sound = new DeathSound(this);
             Logger.LogInfo("Death Log loaded. Host and client roles are detected automatically.");
         }
 
@@ -44,6 +46,7 @@ namespace LastThreeHits
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList) body.OnBodyDeath -= OnBodyDeath;
             pending.Clear(); SourceLabels.Clear();
             if (hooks != null) hooks.UnpatchSelf(); Instance = null;
+            if (sound != null) sound.Dispose();
         }
 
         /// <summary>
@@ -84,6 +87,7 @@ namespace LastThreeHits
 
         private void OnBodyDeath(CharacterBody body)
         {
+            if (IsLocalBody(body)) sound.Play();
             if (!ClientFallback || !IsLocalBody(body)) return;
             try
             {
