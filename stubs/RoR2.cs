@@ -167,6 +167,11 @@ namespace RoR2
         public static readonly IReadOnlyList<string> readOnlyLog = log.AsReadOnly();
         public static Action onChatChanged;
 
+        /// <summary>
+        /// What the host sent to its clients.
+        /// </summary>
+        public static readonly List<ChatMessageBase> Sent = new List<ChatMessageBase>();
+
         public static void AddMessage(string message) { log.Add(message); onChatChanged?.Invoke(); }
 
         /// <summary>
@@ -177,7 +182,7 @@ namespace RoR2
         /// <summary>
         /// Sent to every client; the host's own copy is shown at once.
         /// </summary>
-        public static void SendBroadcastChat(ChatMessageBase message) { AddMessage(message); }
+        public static void SendBroadcastChat(ChatMessageBase message) { Sent.Add(message); AddMessage(message); }
 
         public class SimpleChatMessage : ChatMessageBase
         {
