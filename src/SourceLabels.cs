@@ -124,7 +124,7 @@ namespace LastThreeHits {
             else if(!info.attacker&&!info.inflictor&&victim&&victim==LavaBody){source.Source="Environment"; source.Effect="Lava";}
             else if(!info.attacker&&!info.inflictor&&(info.damageType.damageTypeExtended&DamageTypeExtended.DamageFromEnvironment)!=0&&info.damageType.damageSource==DamageSource.Environment){source.Source="Environment"; source.Effect=FogDepth>0?"Fog damage":"Damage field";}
             else if(IsFuelArray(info.inflictor))
-                {source.Source=RoR2.Language.GetString(RoR2.RoR2Content.Equipment.QuestVolatileBattery.nameToken);
+                {source.Source=Language.GetString(RoR2Content.Equipment.QuestVolatileBattery.nameToken);
                 // The equipment name becomes the source even when the carrier hurt themselves.
                 source.Effect=victim&&info.attacker==victim.gameObject?"Explosion (self-damage)":"Explosion";}
             else
