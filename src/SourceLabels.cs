@@ -117,39 +117,39 @@ namespace LastThreeHits {
         {
             // Defaults are overwritten below; the order of checks decides precedence, with fall
             // and out-of-bounds winning over everything.
-            var source=new Origin{Source=Name(info.attacker), Effect="Hit (attack unknown)"};
+            var origin=new Origin{Source=Name(info.attacker), Effect="Hit (attack unknown)"};
             var type=info.damageType.damageType;
-            if((type&DamageType.FallDamage)!=0){source.Source="Environment"; source.Effect="Fall damage";}
-            else if((type&DamageType.OutOfBounds)!=0||(info.damageType.damageTypeExtended&DamageTypeExtended.OutOfBounds)!=0){source.Source="Environment"; source.Effect="Out of bounds";}
-            else if(!info.attacker&&!info.inflictor&&victim&&victim==LavaBody){source.Source="Environment"; source.Effect="Lava";}
-            else if(!info.attacker&&!info.inflictor&&(info.damageType.damageTypeExtended&DamageTypeExtended.DamageFromEnvironment)!=0&&info.damageType.damageSource==DamageSource.Environment){source.Source="Environment"; source.Effect=FogDepth>0?"Fog damage":"Damage field";}
+            if((type&DamageType.FallDamage)!=0){origin.Source="Environment"; origin.Effect="Fall damage";}
+            else if((type&DamageType.OutOfBounds)!=0||(info.damageType.damageTypeExtended&DamageTypeExtended.OutOfBounds)!=0){origin.Source="Environment"; origin.Effect="Out of bounds";}
+            else if(!info.attacker&&!info.inflictor&&victim&&victim==LavaBody){origin.Source="Environment"; origin.Effect="Lava";}
+            else if(!info.attacker&&!info.inflictor&&(info.damageType.damageTypeExtended&DamageTypeExtended.DamageFromEnvironment)!=0&&info.damageType.damageSource==DamageSource.Environment){origin.Source="Environment"; origin.Effect=FogDepth>0?"Fog damage":"Damage field";}
             else if(IsFuelArray(info.inflictor))
-                {source.Source=Language.GetString(RoR2Content.Equipment.QuestVolatileBattery.nameToken);
+                {origin.Source=Language.GetString(RoR2Content.Equipment.QuestVolatileBattery.nameToken);
                 // The equipment name becomes the source even when the carrier hurt themselves.
-                source.Effect=victim&&info.attacker==victim.gameObject?"Explosion (self-damage)":"Explosion";}
+                origin.Effect=victim&&info.attacker==victim.gameObject?"Explosion (self-damage)":"Explosion";}
             else
             {
                 // Self is set before the inflictor fallback, so a self-hit keeps "Self".
-                if(victim&&info.attacker==victim.gameObject)source.Source="Self";
+                if(victim&&info.attacker==victim.gameObject)origin.Source="Self";
                 var purchase=info.attacker?info.attacker.GetComponent<PurchaseInteraction>():null;
                 Origin overlap;
                 // Percent-health purchases are only recognised when the hit is also NonLethal.
-                if(purchase&&purchase.costType==CostTypeIndex.PercentHealth&&(type&DamageType.NonLethal)!=0)source.Effect="Health cost";
-                else if((type&DamageType.VoidDeath)!=0)source.Effect="Void death";
-                else if(info.dotIndex!=DotController.DotIndex.None)source.Effect=Plugin.SplitName(info.dotIndex.ToString());
-                else if((type&DamageType.DoT)!=0)source.Effect="Damage over time (type unknown)";
-                else if(overlapHits.TryGetValue(info, out overlap))source.Effect=overlap.Effect;
+                if(purchase&&purchase.costType==CostTypeIndex.PercentHealth&&(type&DamageType.NonLethal)!=0)origin.Effect="Health cost";
+                else if((type&DamageType.VoidDeath)!=0)origin.Effect="Void death";
+                else if(info.dotIndex!=DotController.DotIndex.None)origin.Effect=Plugin.SplitName(info.dotIndex.ToString());
+                else if((type&DamageType.DoT)!=0)origin.Effect="Damage over time (type unknown)";
+                else if(overlapHits.TryGetValue(info, out overlap))origin.Effect=overlap.Effect;
                 else
                 {
                     // The first check avoids allocating the component array for attackers without
                     // a state machine.
-                    if(info.attacker&&info.attacker.GetComponent<EntityStateMachine>()!=null&&Array.Exists(info.attacker.GetComponents<EntityStateMachine>(), machine=>machine.state is Infest))source.Effect="Leap / infestation";
-                    else if(info.inflictor&&info.inflictor!=info.attacker)source.Effect=Plugin.SplitName(info.inflictor.name.Replace("(Clone)",""));
+                    if(info.attacker&&info.attacker.GetComponent<EntityStateMachine>()!=null&&Array.Exists(info.attacker.GetComponents<EntityStateMachine>(), machine=>machine.state is Infest))origin.Effect="Leap / infestation";
+                    else if(info.inflictor&&info.inflictor!=info.attacker)origin.Effect=Plugin.SplitName(info.inflictor.name.Replace("(Clone)",""));
                 }
                 // Falls back to the inflictor's name only when the attacker produced none.
-                if(string.IsNullOrWhiteSpace(source.Source)&&info.inflictor)source.Source=Name(info.inflictor);
+                if(string.IsNullOrWhiteSpace(origin.Source)&&info.inflictor)origin.Source=Name(info.inflictor);
             }
-            return source;
+            return origin;
         }
 
         internal static void RememberOverlap(OverlapAttack attack, string effect)
